@@ -10,6 +10,8 @@ sealed class SetupWindow : Form {
     CheckBox shortcuts;
     Button install;
     Label status;
+    // The launcher's executables, current first, then earlier versions'.
+    internal static readonly string[] Executables = { "RaldelixGamesLauncher.exe", "L2AgentLauncher.exe", "L2ValterioLauncher.exe" };
 
     internal SetupWindow() {
         Text = "Instalar Raldelix Games"; Width = 630; Height = 330;
@@ -27,6 +29,7 @@ sealed class SetupWindow : Form {
 
         install.Click += InstallClick;
         destination.TextChanged += delegate { UpdateMode(); };
+        destination.Click += delegate { using (FolderBrowserDialog pick = new FolderBrowserDialog()) if (pick.ShowDialog(this) == DialogResult.OK) destination.Text = Pick(pick.SelectedPath); };
         // Closing is blocked while the install runs.
         FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!install.Enabled) e.Cancel = true; };
         Controls.AddRange(new Control[] { title, sub, destination, shortcuts, install, status });
@@ -38,7 +41,7 @@ sealed class SetupWindow : Form {
     /// layout, else a new one. "D:\Games" becomes "D:\Games\RaldelixGames\Launcher", but
     /// "D:\RaldelixGames\" becomes "D:\RaldelixGames\Launcher".
     /// </summary>
-    static string Pick(string selected) {
+    internal static string Pick(string selected) {
         if (Setup.IsLauncherFolder(selected)) return selected;
         foreach (string child in new[] { "Launcher", "LauncherL2Agent", "L2AgentLauncher", "L2ValterioLauncher", Path.Combine("AgentGames", "Launcher") }) {
             string nested = Path.Combine(selected, child);
@@ -75,8 +78,8 @@ sealed class SetupWindow : Form {
 
     // True when the upgrade target is running from its own folder — installing over
     // a live process fails (the exe is locked).
-    static bool LauncherRunning(string folder) {
-        foreach (string name in new[] { "RaldelixGamesLauncher.exe", "L2AgentLauncher.exe", "L2ValterioLauncher.exe" }) {
+    internal static bool LauncherRunning(string folder) {
+        foreach (string name in Executables) {
             foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name))) {
                 // A process whose module path cannot be read counts as running, so the upgrade is
                 // refused.
