@@ -23,7 +23,7 @@ static class Program {
         UpgradeWindow window = new UpgradeWindow();
         Task<string> work = Task.Run(delegate () {
             try {
-                string full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
+                string full = Setup.Trim(folder);
                 while (SetupWindow.LauncherRunning(full)) Thread.Sleep(500);
                 string t = Setup.Install(full, true, true, window.SetStatus);
                 return Setup.MigrateRaldelix(Setup.MigrateLayout(t, window.SetStatus), window.SetStatus);

@@ -20,7 +20,8 @@ static class Setup {
         return null;
     }
 
-    static string Trim(string folder) {
+    // The full path without a trailing separator, as the launcher's folder is compared.
+    internal static string Trim(string folder) {
         return Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
     }
 
@@ -52,9 +53,9 @@ static class Setup {
     }
 
     static string LayoutTarget(string folder) {
-        string name = Path.GetFileName(Trim(folder));
+        string full = Trim(folder), name = Path.GetFileName(full);
         return Array.Exists(Legacy, legacy => string.Equals(legacy, name, StringComparison.OrdinalIgnoreCase))
-            ? Path.Combine(Path.GetDirectoryName(Trim(folder)), "AgentGames", "Launcher") : folder;
+            ? Path.Combine(Path.GetDirectoryName(full), "AgentGames", "Launcher") : folder;
     }
 
     static string RaldelixTarget(string folder) {
