@@ -25,8 +25,7 @@ static class Program {
             try {
                 string full = Setup.Trim(folder);
                 while (SetupWindow.LauncherRunning(full)) Thread.Sleep(500);
-                string t = Setup.Install(full, true, true, window.SetStatus);
-                return Setup.MigrateRaldelix(Setup.MigrateLayout(t, window.SetStatus), window.SetStatus);
+                return Setup.MigrateRaldelix(Setup.MigrateLayout(Setup.Install(full, true, true, window.SetStatus), window.SetStatus), window.SetStatus);
             } finally { window.Finish(); }
         });
         Application.Run(window);
